@@ -21,7 +21,7 @@ internal unsafe class Module1 {
         // The first 32-bit field of the block holds its size in bytes. Only 12, 16 and 24 are
         // accepted, and any other size rejects the whole block. The version check below pairs 12
         // with the compat block and 24 with the current one.
-        switch (*(uint*)CodeGenParams)
+        switch (CodeGenParams->Size)
         {
         case 12:
         case 16:
