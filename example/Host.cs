@@ -23,7 +23,7 @@ internal static unsafe class Host {
 
         for (int i = 0; i < versionValues.Length; i += 1)
         {
-            Console.WriteLine($"{(_NWSCRIPT_JIT_VERSION)i}: {Module1.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, versionValues[i])}");
+            Console.WriteLine($"{(_NWSCRIPT_JIT_VERSION)i}: {NWScriptJIT.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, versionValues[i])}");
         }
 
         object[] globals = { 0 };
@@ -49,19 +49,19 @@ internal static unsafe class Host {
             {
                 NWScriptParamString param = new NWScriptParamString { String = text, Len = (nuint)bytes.Length };
 
-                Console.WriteLine($"run {argument}: {Module1.NWScriptExecuteScript(programHandle, &stack, 100, &param, 1, -1, 0)}");
+                Console.WriteLine($"run {argument}: {NWScriptJIT.NWScriptExecuteScript(programHandle, &stack, 100, &param, 1, -1, 0)}");
             }
         }
 
         void* saved = null, copy = null, popped = null;
         uint id = 0, pc = 0, globalCount = 0, localCount = 0, self = 0;
 
-        Console.WriteLine($"save: {Module1.NWScriptSaveState(programHandle, &saved)}");
-        Console.WriteLine($"copy: {Module1.NWScriptDuplicateScriptSituation(saved, &copy)}");
-        Console.WriteLine($"push: {Module1.NWScriptPushScriptSituation(copy, &stack, &id, &pc, &globalCount, &localCount, &self)}");
-        Console.WriteLine($"id {id}, PC {pc}, globals {globalCount}, locals {localCount}, self {self}, pop: {Module1.NWScriptPopScriptSituation(programHandle, &stack, id, pc, globalCount, localCount, self, &popped)}");
-        Console.WriteLine($"resume: {Module1.NWScriptExecuteScriptSituation(saved, 200)} {Module1.NWScriptExecuteScriptSituation(popped, 300)}");
-        Console.WriteLine($"abort: {Module1.NWScriptAbortScript(programHandle)}, aborted: {Module1.NWScriptIsScriptAborted(programHandle)}");
-        Console.WriteLine($"release: {Module1.NWScriptDeleteSavedState(copy)} {Module1.NWScriptDeleteSavedState(popped)} {Module1.NWScriptDeleteSavedState(saved)} {Module1.NWScriptDeleteProgram(programHandle)}");
+        Console.WriteLine($"save: {NWScriptJIT.NWScriptSaveState(programHandle, &saved)}");
+        Console.WriteLine($"copy: {NWScriptJIT.NWScriptDuplicateScriptSituation(saved, &copy)}");
+        Console.WriteLine($"push: {NWScriptJIT.NWScriptPushScriptSituation(copy, &stack, &id, &pc, &globalCount, &localCount, &self)}");
+        Console.WriteLine($"id {id}, PC {pc}, globals {globalCount}, locals {localCount}, self {self}, pop: {NWScriptJIT.NWScriptPopScriptSituation(programHandle, &stack, id, pc, globalCount, localCount, self, &popped)}");
+        Console.WriteLine($"resume: {NWScriptJIT.NWScriptExecuteScriptSituation(saved, 200)} {NWScriptJIT.NWScriptExecuteScriptSituation(popped, 300)}");
+        Console.WriteLine($"abort: {NWScriptJIT.NWScriptAbortScript(programHandle)}, aborted: {NWScriptJIT.NWScriptIsScriptAborted(programHandle)}");
+        Console.WriteLine($"release: {NWScriptJIT.NWScriptDeleteSavedState(copy)} {NWScriptJIT.NWScriptDeleteSavedState(popped)} {NWScriptJIT.NWScriptDeleteSavedState(saved)} {NWScriptJIT.NWScriptDeleteProgram(programHandle)}");
     }
 }

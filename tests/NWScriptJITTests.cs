@@ -5,7 +5,7 @@ using System.Text;
 using NWScript;
 using Xunit;
 
-public unsafe class Module1Tests {
+public unsafe class NWScriptJITTests {
     private object[] globals = { 0, "global" };
     private List<string> resumed = new List<string>();
 
@@ -57,7 +57,7 @@ public unsafe class Module1Tests {
         {
             NWScriptParamString param = new NWScriptParamString { String = text, Len = (nuint)bytes.Length };
 
-            return Module1.NWScriptExecuteScript(Program, &stack, 100, &param, 1, -1, 0);
+            return NWScriptJIT.NWScriptExecuteScript(Program, &stack, 100, &param, 1, -1, 0);
         }
     }
 
@@ -72,7 +72,7 @@ public unsafe class Module1Tests {
         void* state = null;
 
         Run(Program, "5");
-        Assert.Equal(1, Module1.NWScriptSaveState(Program, &state));
+        Assert.Equal(1, NWScriptJIT.NWScriptSaveState(Program, &state));
         return state;
     }
 
@@ -81,18 +81,18 @@ public unsafe class Module1Tests {
     {
         _NWSCRIPT_JIT_PARAMS block = new _NWSCRIPT_JIT_PARAMS { Size = 24 };
 
-        Assert.True(Module1.IsValidCodeGenParams(null));
-        Assert.True(Module1.IsValidCodeGenParams(&block));
+        Assert.True(NWScriptJIT.IsValidCodeGenParams(null));
+        Assert.True(NWScriptJIT.IsValidCodeGenParams(&block));
         block.Size = 20;
-        Assert.False(Module1.IsValidCodeGenParams(&block));
+        Assert.False(NWScriptJIT.IsValidCodeGenParams(&block));
     }
 
     [Fact]
     public void SizesActionTypes()
     {
-        Assert.Equal(0, Module1.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_VOID));
-        Assert.Equal(12, Module1.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_VECTOR));
-        Assert.Equal(4, Module1.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_STRING));
+        Assert.Equal(0, NWScriptJIT.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_VOID));
+        Assert.Equal(12, NWScriptJIT.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_VECTOR));
+        Assert.Equal(4, NWScriptJIT.GetActionTypeSize(_NWACTION_TYPE.ACTIONTYPE_STRING));
     }
 
     [Fact]
@@ -102,10 +102,10 @@ public unsafe class Module1Tests {
 
         for (int i = 0; i < expected.Length; i += 1)
         {
-            Assert.Equal(1, Module1.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, expected[i]));
-            Assert.Equal(0, Module1.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, expected[i] + 1));
+            Assert.Equal(1, NWScriptJIT.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, expected[i]));
+            Assert.Equal(0, NWScriptJIT.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)i, expected[i] + 1));
         }
-        Assert.Equal(0, Module1.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)7, 1));
+        Assert.Equal(0, NWScriptJIT.NWScriptCheckVersion((_NWSCRIPT_JIT_VERSION)7, 1));
     }
 
     [Fact]
@@ -127,14 +127,14 @@ public unsafe class Module1Tests {
         program = Handle(new NWScriptProgram(
             (Program, VMStack, ObjectSelf, Params, DefaultReturnCode) =>
             {
-                Module1.NWScriptAbortScript(program);
-                return Module1.NWScriptIsScriptAborted(program) == 1 ? 1 : 2;
+                NWScriptJIT.NWScriptAbortScript(program);
+                return NWScriptJIT.NWScriptIsScriptAborted(program) == 1 ? 1 : 2;
             },
             null,
             null));
 
         Assert.Equal(1, Run(program, "0"));
-        Assert.Equal(0, Module1.NWScriptIsScriptAborted(program));
+        Assert.Equal(0, NWScriptJIT.NWScriptIsScriptAborted(program));
     }
 
     [Fact]
@@ -144,10 +144,10 @@ public unsafe class Module1Tests {
         void* state = RunAndSave(program);
         void* kept = state;
 
-        Assert.Equal(0, Module1.NWScriptSaveState(program, &state));
+        Assert.Equal(0, NWScriptJIT.NWScriptSaveState(program, &state));
         Assert.True(state == kept);
         Run(program, "7");
-        Assert.Equal(1, Module1.NWScriptExecuteScriptSituation(state, 200));
+        Assert.Equal(1, NWScriptJIT.NWScriptExecuteScriptSituation(state, 200));
         Assert.Equal(new[] { "local 200 5" }, resumed);
     }
 
@@ -157,12 +157,12 @@ public unsafe class Module1Tests {
         void* state = RunAndSave(MakeProgram());
         void* copy = null;
 
-        Assert.Equal(1, Module1.NWScriptDuplicateScriptSituation(state, &copy));
+        Assert.Equal(1, NWScriptJIT.NWScriptDuplicateScriptSituation(state, &copy));
         NWScriptSavedState copied = (NWScriptSavedState)GCHandle.FromIntPtr(new IntPtr(copy)).Target;
         copied.Globals[0] = 9;
         copied.Locals[0] = "changed";
-        Module1.NWScriptExecuteScriptSituation(state, 200);
-        Module1.NWScriptExecuteScriptSituation(copy, 200);
+        NWScriptJIT.NWScriptExecuteScriptSituation(state, 200);
+        NWScriptJIT.NWScriptExecuteScriptSituation(copy, 200);
         Assert.Equal(new[] { "local 200 5", "changed 200 9" }, resumed);
     }
 
@@ -175,16 +175,16 @@ public unsafe class Module1Tests {
         INWScriptStack stack = new INWScriptStack();
         uint id, pc, globalCount, localCount, self;
 
-        Assert.Equal(1, Module1.NWScriptPushScriptSituation(state, &stack, &id, &pc, &globalCount, &localCount, &self));
+        Assert.Equal(1, NWScriptJIT.NWScriptPushScriptSituation(state, &stack, &id, &pc, &globalCount, &localCount, &self));
         Assert.Equal((0u, 3u, 2u, 2u, 100u), (id, pc, globalCount, localCount, self));
-        Assert.Equal(1, Module1.NWScriptPopScriptSituation(program, &stack, id, pc, globalCount, localCount, self, &popped));
+        Assert.Equal(1, NWScriptJIT.NWScriptPopScriptSituation(program, &stack, id, pc, globalCount, localCount, self, &popped));
         NWScriptSavedState back = (NWScriptSavedState)GCHandle.FromIntPtr(new IntPtr(popped)).Target;
         Assert.Equal((0u, 3u, 100u), (back.ResumeMethodId, back.ResumeMethodPC, back.ObjectSelf));
         Assert.Equal(new object[] { 5, "global" }, back.Globals);
         Assert.Equal(new object[] { "local", 2 }, back.Locals);
 
         popped = null;
-        Assert.Equal(0, Module1.NWScriptPopScriptSituation(program, &stack, id, pc, globalCount, localCount, self, &popped));
+        Assert.Equal(0, NWScriptJIT.NWScriptPopScriptSituation(program, &stack, id, pc, globalCount, localCount, self, &popped));
         Assert.True(popped == null);
     }
 
@@ -193,11 +193,11 @@ public unsafe class Module1Tests {
     {
         void* program = MakeProgram();
 
-        Assert.Equal(1, Module1.NWScriptDeleteSavedState(RunAndSave(program)));
-        Assert.Equal(1, Module1.NWScriptDeleteProgram(program));
-        Assert.Equal(1, Module1.NWScriptDeleteManagedSupport(Handle(new object())));
-        Assert.Equal(0, Module1.NWScriptDeleteSavedState(null));
-        Assert.Equal(0, Module1.NWScriptDeleteProgram(null));
-        Assert.Equal(0, Module1.NWScriptDeleteManagedSupport(null));
+        Assert.Equal(1, NWScriptJIT.NWScriptDeleteSavedState(RunAndSave(program)));
+        Assert.Equal(1, NWScriptJIT.NWScriptDeleteProgram(program));
+        Assert.Equal(1, NWScriptJIT.NWScriptDeleteManagedSupport(Handle(new object())));
+        Assert.Equal(0, NWScriptJIT.NWScriptDeleteSavedState(null));
+        Assert.Equal(0, NWScriptJIT.NWScriptDeleteProgram(null));
+        Assert.Equal(0, NWScriptJIT.NWScriptDeleteManagedSupport(null));
     }
 }

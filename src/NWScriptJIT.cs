@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-internal unsafe class Module1 {
+internal unsafe class NWScriptJIT {
 
     //
     // Validate the size of a caller supplied code generation parameter
